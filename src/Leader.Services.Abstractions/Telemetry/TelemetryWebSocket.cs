@@ -1,0 +1,411 @@
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
+using Newtonsoft.Json.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using static System.Collections.Specialized.BitVector32;
+
+namespace Leader.Services.Abstractions;
+
+public abstract class TelemetryWebSocket : IDisposable
+{
+	IServiceProvider service;
+	ILogger _logger;
+	protected readonly WebSocket ws;
+
+	const int BufferSize = 256;
+
+	protected virtual bool ShowSendRecv { get; set; } = true;
+
+	protected TelemetryWebSocket(IServiceProvider service, WebSocket ws)
+	{
+		this.service = service;
+		this.ws = ws;
+		_logger = service.GetService<ILogger<TelemetryWebSocket>>();
+	}
+
+	public WebSocketState State
+	{
+		get { try { return ws.State; } catch { return WebSocketState.None; } }
+	}
+
+	const string MSGID = "Message<";
+
+	static JsonSerializer jsonSerializer = new()
+	{
+		NullValueHandling = NullValueHandling.Ignore
+	};
+
+	public virtual async Task<int> SendCommand<T>(T data, int? id)
+	{
+		return await SendCommand(data, id, false);
+	}
+
+	public virtual async Task<int> SendCommand<T>(T data, int? id, bool useJsonRpc)
+    {
+        try
+		{
+			if (data != null)
+			{
+				JsonRpcMessage? jsonRpc = null;
+				string? eName = null;
+				bool isMessageId = false;
+
+				var type = data.GetType();
+
+				if (useJsonRpc)
+				{
+					jsonRpc = new JsonRpcMessage()
+					{
+						Method = type.FullName,
+						Params = data,
+						Id = id
+					};
+				}
+				else
+				{
+					if (data is IMessageId msgId)
+					{
+						isMessageId = true;
+						type = msgId.GetData().GetType();
+					}
+
+					if (type.IsArray)
+					{
+						eName = type.FullName;
+					}
+					else if (type.HasInterface<System.Collections.IEnumerable>())
+					{
+						var i = typeof(IEnumerable<>);
+
+						foreach (var t2 in type.GetInterfaces())
+						{
+							if (t2.IsGenericType && t2.GenericTypeArguments.Length == 1 && i.MakeGenericType(t2.GenericTypeArguments[0]) == t2)
+							{
+								eName = t2.GenericTypeArguments[0].MakeArrayType().FullName;
+								break;
+							}
+						}
+					}
+				}
+
+				var w = new StringBuilder();
+
+				using (var writer = new StringWriter(w))
+				{
+					if (jsonRpc != null)
+					{
+						lock (jsonSerializer)
+						using (var txt = new JsonTextWriter(writer))
+						{
+							jsonSerializer.Serialize(txt, jsonRpc);
+						}
+					}
+					else
+					{
+						if (isMessageId)
+						{
+							writer.WriteLine(MSGID + (eName ?? type.FullName) + ">");
+						}
+						else
+						{
+							writer.WriteLine(eName ?? type.FullName);
+						}
+
+						lock (jsonSerializer)
+						using (var txt = new JsonTextWriter(writer))
+						{
+							jsonSerializer.Serialize(txt, data);
+						}
+					}
+
+					writer.Flush();
+				}
+
+				var text = w.ToString();
+
+				var bytes = Encoding.UTF8.GetBytes(text);
+
+				await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, CancellationToken.None);
+
+				if (ShowSendRecv)
+					Console.WriteLine("Send : " + text);
+            }
+		}
+		catch (Exception err)
+		{
+            _logger.LogError(err, err.Message);
+        }
+		
+		return id ?? 0;
+	}
+
+	public virtual async Task<T> SendCommand<T>(T data)
+	{
+		return await SendCommand(data, false);
+	}
+
+	public virtual async Task<T> SendCommand<T>(T data, bool useJsonRpc = false)
+	{
+		await SendCommand(data, null, useJsonRpc);
+		return data;
+	}
+
+	public virtual async Task StartReceive()
+	{
+		try
+		{
+			try
+			{
+				await OnConnected();
+			}
+			catch {}
+
+			Message? msg = null;
+
+			var buffer1 = new byte[BufferSize];
+
+			MemoryStream? buffer2 = null;
+
+			Task.Run(async () =>
+			{
+				while (ws.State == WebSocketState.Open)
+				{
+					try
+					{
+						await Task.Delay(Math.Max(await OnTick(), 10));
+					}
+					catch (Exception err)
+					{ _logger.LogError(err, err.Message); }
+				}
+			});
+
+			while (ws.State == WebSocketState.Open)
+			{
+				var recvobj = await ws.ReceiveAsync(new ArraySegment<byte>(buffer1), CancellationToken.None);
+
+				if (recvobj.Count == 0)
+					break;
+
+				if (recvobj.CloseStatus != null)
+					break;
+
+				if (msg == null)
+				{
+					msg = new Message() { ReceiveTime = DateTime.Now };
+				}
+
+				if (buffer2 == null)
+				{
+					buffer2 = new MemoryStream();
+				}
+
+				buffer2.Write(buffer1, 0, recvobj.Count);
+
+				if (recvobj.EndOfMessage)
+				{
+					buffer2.Position = 0;
+
+					using (buffer2)
+					using (var sr = new StreamReader(buffer2))
+					{
+						msg.text = sr.ReadToEnd();
+					}
+
+					buffer2 = null;
+
+					if (ShowSendRecv)
+						Console.WriteLine("Recv : " + msg.text);
+
+					_recvQueue.Add(msg, RecvQueueProc);
+				}
+			}
+		}
+		finally
+		{
+			try
+			{
+				await OnDisconnected();
+			}
+			catch {}
+		}
+	}
+
+	protected virtual Task OnConnected() => Task.CompletedTask;
+	protected virtual Task OnDisconnected() => Task.CompletedTask;
+
+	protected virtual Task<int> OnTick()
+	{
+		return Task.FromResult(10);
+	}
+
+	protected class Message
+	{
+		public DateTime ReceiveTime;
+		public object? value;
+		public string? text;
+		public int MessageId;
+	}
+
+	protected class KeepAlive
+	{
+		[JsonIgnore]
+		public DateTime? Time;
+		public Guid Id;
+	}
+
+
+	interface IMessageId
+	{
+		int Id { get; }
+		object GetData();
+	}
+
+	static int message_id = 1;
+
+	internal class MessageId<T> : IMessageId
+	{
+		public int Id { get; set; }
+		public T? Data { get; set; }
+
+		public MessageId(T data, int? id)
+		{
+			if (id != null)
+			{
+				Id = id.Value;
+			}
+			else
+			{
+				Id = Interlocked.Increment(ref message_id);
+			}
+
+			Data = data;
+		}
+
+		object IMessageId.GetData() => Data!;
+	}
+
+
+	SyncList<Message> _recvQueue = new SyncList<Message>(true);
+
+	Type? ResolveType(string type1)
+	{
+		foreach (var part in service.GetService<ApplicationPartManager>().ApplicationParts)
+		{
+			if (part is AssemblyPart assemblyPart)
+			{
+				var t = assemblyPart.Assembly.GetType(type1);
+				if (t != null)
+				{
+					return t;
+				}
+			}
+		}
+
+		return null;
+	}
+
+	private async Task RecvQueueProc(Message msg)
+	{
+		try
+		{
+			using (var r1 = new StringReader(msg.text))
+			{
+				var type1 = r1.ReadLine().Trim(false) ?? "";
+
+				if (type1.StartsWith('{'))
+				{
+					// jsonrpc'
+					try
+					{
+						var jsonrpc = JsonConvert.DeserializeObject<JsonRpcMessage>(msg.text);
+
+						var t = Type.GetType(jsonrpc.Method) ?? ResolveType(jsonrpc.Method);
+
+						if (t != null)
+						{
+							if (jsonrpc?.Params is JObject params2)
+							{
+								lock (jsonSerializer)
+								{
+									jsonrpc.Params = params2.ToObject(t, jsonSerializer);
+								}
+
+								await ReceiveMessage(msg, jsonrpc);
+								return;
+							}
+						}
+					}
+					catch {}
+				}
+
+				var isMessageId = type1.StartsWith(MSGID);
+
+				if (isMessageId)
+				{
+					type1 = type1.Substring(MSGID.Length, type1.Length - MSGID.Length - 1);
+				}
+
+				var type2 = Type.GetType(type1) ?? ResolveType(type1);
+
+				if (type2 != null)
+				{
+					if (isMessageId)
+					{
+						type2 = typeof(MessageId<>).MakeGenericType(type2);
+					}
+
+					lock (jsonSerializer)
+					using (var txt = new JsonTextReader(r1))
+					{
+						msg.value = jsonSerializer.Deserialize(txt, type2);
+					}
+
+					if (msg.value is IMessageId mId)
+					{
+						msg.MessageId = mId.Id;
+						msg.value = mId.GetData();
+
+					}
+
+					await ReceiveMessage(msg);
+				}
+
+				return;
+			}
+		}
+		catch (Exception err)
+		{
+			_logger.LogError(err, err.Message);
+		}
+	}
+
+	protected virtual Task ReceiveMessage(Message msg) => ReceiveMessage(msg, null);
+	protected abstract Task ReceiveMessage(Message msg, JsonRpcMessage? json_rpc);
+
+	public void Close(int delay)
+	{
+		if (delay <= 0)
+		{
+			using (this)
+			{
+			}
+			return;
+		}
+
+		Task.Run(async () =>
+		{
+			using (this)
+			{
+				await Task.Delay(delay);
+			}
+		});
+	}
+	void IDisposable.Dispose()
+	{
+		using (ws)
+		{
+			try { ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(); } catch { }
+			try { ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(); } catch { }
+		}
+	}
+}
