@@ -1,7 +1,5 @@
 using Dapper;
-using Leader.Auth;
 using Leader.Entity;
-using Leader.Robotic.Abstractions;
 using Leader.Services.Abstractions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;

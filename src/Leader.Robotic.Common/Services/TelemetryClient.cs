@@ -1,4 +1,3 @@
-using Leader.Robotic.Abstractions;
 using Leader.Services.Abstractions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
