@@ -39,7 +39,8 @@ namespace Leader.Services
             defaultValue = null;
             if (a == null)
                 return key;
-            defaultValue = Convert.ToString(p.GetCustomAttribute<DefaultValueAttribute>()?.Value, CultureInfo.InvariantCulture);
+            if (p.GetCustomAttribute<DefaultValueAttribute>()?.Value is object value)
+                defaultValue = Convert.ToString(value, CultureInfo.InvariantCulture);
             var name = a.Key ?? p.Name;
             return string.IsNullOrEmpty(a.SectionName) ? name : a.SectionName + ":" + name;
         }
@@ -60,7 +61,7 @@ namespace Leader.Services
         /// <summary> 設定値を読む (index, subIndex は予約: 0) </summary>
         public static T GetValue<T>(IConfiguration config, string name, int index, int subIndex, object defaultValue)
         {
-            var text = config[name] ?? Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
+            var text = config[name] ?? (defaultValue == null ? null : Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
             if (text == null)
                 return default;
             return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text);
