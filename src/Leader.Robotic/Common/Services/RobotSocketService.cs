@@ -408,7 +408,7 @@ namespace Leader.Services
             readonly RobotSocketService _socket;
             public Func<WaitingItem, SOT, bool> cb_Check;
             public SOT SOT { get; set; }
-            public unsafe WaitingItem(RobotSocketService socket, byte[] data)
+            public unsafe WaitingItem(RobotSocketService socket, byte[] data) : base(TaskCreationOptions.RunContinuationsAsynchronously)
             {
                 _socket = socket;
                 if (data != null && data.Length > sizeof(SOT))
