@@ -1,0 +1,63 @@
+using System.Data.SQLite;
+using Dapper;
+
+namespace LeaderApiServer.Tests;
+
+public sealed class LogImportServiceTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("logs").FullName;
+    string Logs => Path.Combine(_dir, "logs");
+    string Db => Path.Combine(_dir, "Log.db");
+
+    public LogImportServiceTests() => Directory.CreateDirectory(Logs);
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    static string Line(int second, string message, string level = "Information")
+        => $"{{\"@t\":\"2026-01-01T00:00:{second:00}.000Z\",\"@mt\":\"{message}\",\"@l\":\"{level}\",\"SourceContext\":\"Robot\",\"Step\":{second}}}";
+
+    Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> Start()
+        => TestApp.Start($"Logs:LogPath={Logs}", $"Logs:LogFileName={Db}", "Logs:StartupDelay=0", "Logs:ScanInterval=200", "Logs:AutoImportLog_Active=true");
+
+    long Count()
+    {
+        using var db = new SQLiteConnection($"Data Source={Db}");
+        return db.ExecuteScalar<long>("SELECT COUNT(*) FROM Logs");
+    }
+
+    [Fact]
+    public async Task Imports_each_line_of_each_file_once_and_lines_appended_later()
+    {
+        File.WriteAllLines(Path.Combine(Logs, "a.json"), [Line(1, "start"), Line(2, "moved {Step}"), Line(3, "stop", "Warning")]);
+        File.WriteAllLines(Path.Combine(Logs, "b.json"), [Line(11, "one"), Line(12, "two")]);
+        using var app = Start();
+        await TestApp.Until(() => Count() == 5);
+
+        using (var db = new SQLiteConnection($"Data Source={Db}"))
+        {
+            var row = db.QuerySingle("SELECT * FROM Logs WHERE Message = 'moved {Step}'");
+            Assert.Equal(new DateTimeOffset(2026, 1, 1, 0, 0, 2, TimeSpan.Zero).ToUnixTimeMilliseconds(), (long)row.Timestamp);
+            Assert.Equal(("a.json", "Information", "Robot"), ((string)row.LogFile, (string)row.Level, (string)row.SourceContext));
+            Assert.Equal(2, (int)JObject.Parse((string)row.Data)["Step"]!);
+            Assert.Equal(2, db.ExecuteScalar<long>("SELECT COUNT(*) FROM LogsImport"));
+        }
+
+        File.AppendAllLines(Path.Combine(Logs, "a.json"), [Line(4, "again")]);
+        await TestApp.Until(() => Count() == 6);
+        await Task.Delay(1000);
+        Assert.Equal(6, Count());
+        using var db2 = new SQLiteConnection($"Data Source={Db}");
+        Assert.Equal(new FileInfo(Path.Combine(Logs, "a.json")).Length, db2.ExecuteScalar<long>("SELECT Length FROM LogsImport WHERE FileName = 'a.json'"));
+    }
+
+    [Fact]
+    public async Task A_line_that_is_not_JSON_does_not_stop_the_other_files()
+    {
+        File.WriteAllLines(Path.Combine(Logs, "a.json"), [Line(21, "before"), "not json", Line(22, "after")]);
+        File.WriteAllLines(Path.Combine(Logs, "b.json"), [Line(31, "one"), Line(32, "two")]);
+        using var app = Start();
+        await TestApp.Until(() => Count() == 3);
+
+        using var db = new SQLiteConnection($"Data Source={Db}");
+        Assert.Equal(["before", "one", "two"], db.Query<string>("SELECT Message FROM Logs ORDER BY Timestamp"));
+    }
+}
