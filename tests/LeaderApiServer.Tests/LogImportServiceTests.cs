@@ -1,5 +1,7 @@
 using System.Data.SQLite;
 using Dapper;
+using Leader.Services;
+using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace LeaderApiServer.Tests;
 
@@ -9,14 +11,24 @@ public sealed class LogImportServiceTests : IDisposable
     string Logs => Path.Combine(_dir, "logs");
     string Db => Path.Combine(_dir, "Log.db");
 
+    WebApplicationFactory<Program>? _app;
+
     public LogImportServiceTests() => Directory.CreateDirectory(Logs);
-    public void Dispose() => Directory.Delete(_dir, true);
+
+    public void Dispose()
+    {
+        // the import goes on with the process: turn it off and let its scan end first
+        _app!.Get<LogImportService>().AutoImportLog_Active = false;
+        Thread.Sleep(1000);
+        _app.Dispose();
+        Directory.Delete(_dir, true);
+    }
 
     static string Line(int second, string message, string level = "Information")
         => $"{{\"@t\":\"2026-01-01T00:00:{second:00}.000Z\",\"@mt\":\"{message}\",\"@l\":\"{level}\",\"SourceContext\":\"Robot\",\"Step\":{second}}}";
 
-    Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> Start()
-        => TestApp.Start($"Logs:LogPath={Logs}", $"Logs:LogFileName={Db}", "Logs:StartupDelay=0", "Logs:ScanInterval=200", "Logs:AutoImportLog_Active=true");
+    void Start()
+        => _app = TestApp.Start($"Logs:LogPath={Logs}", $"Logs:LogFileName={Db}", "Logs:StartupDelay=0", "Logs:ScanInterval=200", "Logs:AutoImportLog_Active=true");
 
     long Count()
     {
@@ -29,7 +41,7 @@ public sealed class LogImportServiceTests : IDisposable
     {
         File.WriteAllLines(Path.Combine(Logs, "a.json"), [Line(1, "start"), Line(2, "moved {Step}"), Line(3, "stop", "Warning")]);
         File.WriteAllLines(Path.Combine(Logs, "b.json"), [Line(11, "one"), Line(12, "two")]);
-        using var app = Start();
+        Start();
         await TestApp.Until(() => Count() == 5);
 
         using (var db = new SQLiteConnection($"Data Source={Db}"))
@@ -54,7 +66,7 @@ public sealed class LogImportServiceTests : IDisposable
     {
         File.WriteAllLines(Path.Combine(Logs, "a.json"), [Line(21, "before"), "not json", Line(22, "after")]);
         File.WriteAllLines(Path.Combine(Logs, "b.json"), [Line(31, "one"), Line(32, "two")]);
-        using var app = Start();
+        Start();
         await TestApp.Until(() => Count() == 3);
 
         using var db = new SQLiteConnection($"Data Source={Db}");

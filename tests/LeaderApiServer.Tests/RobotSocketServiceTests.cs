@@ -21,6 +21,7 @@ public sealed class Project1Fixture : IDisposable
         var exe = Path.Combine(root, "stubs", "Project1", "bin", dir.Parent.Name, dir.Name, "Project1");
         _process = Process.Start(new ProcessStartInfo(exe, $"{Port} 1.2.3") { RedirectStandardOutput = true })!;
         _process.StandardOutput.ReadLine(); // listening
+        _ = _process.StandardOutput.ReadToEndAsync();
     }
 
     public void Dispose()
