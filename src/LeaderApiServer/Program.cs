@@ -17,7 +17,6 @@ var app = builder.Build();
 app.UseSwagger();
 app.UseSwaggerUI();
 app.UseViewLang();
-app.MapControllers();
 
 app.Services.GetRequiredService<RobotSocketService>().Start();
 app.Services.GetRequiredService<LogImportService>().Start();
