@@ -18,9 +18,10 @@ public sealed class LogImportServiceTests : IDisposable
     public void Dispose()
     {
         // the import goes on with the process: turn it off and let its scan end first
-        _app!.Get<LogImportService>().AutoImportLog_Active = false;
+        var app = _app!;
+        app.Get<LogImportService>().AutoImportLog_Active = false;
         Thread.Sleep(1000);
-        _app.Dispose();
+        app.Dispose();
         Directory.Delete(_dir, true);
     }
 
