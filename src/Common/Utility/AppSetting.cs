@@ -58,10 +58,10 @@ namespace Leader.Services
     /// <summary> 設定値の変換 </summary>
     public static class AppSettingBinder
     {
-        /// <summary> 設定値を読む (index, subIndex は予約: 0) </summary>
+        /// <summary> 設定値を読む (index, subIndex, defaultValue は呼び出し側の形: 0, 0, null。既定値は IConfiguration&lt;T&gt; が与える) </summary>
         public static T GetValue<T>(IConfiguration config, string name, int index, int subIndex, object defaultValue)
         {
-            var text = config[name] ?? (defaultValue == null ? null : Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
+            var text = config[name];
             if (text == null)
                 return default;
             return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text);
