@@ -54,8 +54,10 @@ sealed class TelemetryEndpoint : IAsyncDisposable
         return endpoint;
     }
 
-    public static Task Send(WebSocket ws, string type, object value)
-        => ws.SendAsync(Encoding.UTF8.GetBytes(type + "\n" + JsonConvert.SerializeObject(value)), WebSocketMessageType.Binary, true, CancellationToken.None);
+    public static Task Send(WebSocket ws, string type, object value) => Send(ws, type + "\n" + JsonConvert.SerializeObject(value));
+
+    public static Task Send(WebSocket ws, string text)
+        => ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Binary, true, CancellationToken.None);
 
     public static async Task<T> Next<T>(Channel<T> channel)
         => await channel.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(20));
@@ -98,19 +100,28 @@ public class TelemetryClientTests
     }
 
     [Fact]
-    public async Task Echoes_a_keep_alive_after_passing_over_a_message_of_an_unknown_type()
+    public async Task Echoes_each_keep_alive_of_messages_sent_together_once_and_passes_over_an_unknown_type()
     {
         await using var server = await TelemetryEndpoint.StartAsync();
         using var app = TestApp.Start("Telemetry:Enabled=true", $"Telemetry:ApiUrl={server.Url}", "Telemetry:MachineKey=K1");
         var (_, ws) = await TelemetryEndpoint.Next(server.Connections);
 
+        var ids = new[] { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
         await TelemetryEndpoint.Send(ws, "No.Such.Type", new { Id = 1 });
-        var id = Guid.NewGuid();
-        await TelemetryEndpoint.Send(ws, KeepAlive, new { Id = id });
+        await TelemetryEndpoint.Send(ws, JsonConvert.SerializeObject(new { jsonrpc = "2.0", method = KeepAlive, @params = new { Id = ids[0] } }));
+        await TelemetryEndpoint.Send(ws, $"Message<{KeepAlive}>", new { Id = 5, Data = new { Id = ids[1] } });
+        await TelemetryEndpoint.Send(ws, KeepAlive, new { Id = ids[2] });
 
-        var (type, json) = TelemetryEndpoint.Parse(await TelemetryEndpoint.Next(server.Received));
-        Assert.Equal(KeepAlive, type);
-        Assert.Equal(id, (Guid?)json["Id"]);
+        var echoed = new List<Guid>();
+        for (var i = 0; i < ids.Length; i++)
+        {
+            var (type, json) = TelemetryEndpoint.Parse(await TelemetryEndpoint.Next(server.Received));
+            Assert.Equal(KeepAlive, type);
+            echoed.Add((Guid)json["Id"]!);
+        }
+        Assert.Equal(ids.Order(), echoed.Order());
+        await Task.Delay(2000);
+        Assert.False(server.Received.Reader.TryRead(out _));
     }
 
     [Fact]

@@ -217,6 +217,7 @@ public abstract class TelemetryWebSocket : IDisposable
 						Console.WriteLine("Recv : " + msg.text);
 
 					_recvQueue.Add(msg, RecvQueueProc);
+					msg = null;
 				}
 			}
 		}
