@@ -171,7 +171,7 @@ namespace Leader.Services
 
                                     if (!Monitor.TryEnter(Sync))
                                     {
-                                        continue;
+                                        return;
                                     }
                                     try
                                     {
@@ -196,6 +196,7 @@ VALUES (@Timestamp,@LogFile,@Level,@Message,@SourceContext,@Data);
                                             catch
                                             {
                                                 Thread.Sleep(1000);
+                                                throw;
                                             }
                                     }
                                     finally
@@ -224,8 +225,9 @@ VALUES (@Timestamp,@LogFile,@Level,@Message,@SourceContext,@Data);
                                 Monitor.Exit(Sync);
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            _logger.LogError(ex, "{LogFile}: {Error}", fi.Name, ex.Message);
                             continue;
                         }
                         finally

@@ -2,6 +2,8 @@ using System.Data.SQLite;
 using Dapper;
 using Leader.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Testing;
 
 namespace LeaderApiServer.Tests;
 
@@ -29,7 +31,7 @@ public sealed class LogImportServiceTests : IDisposable
         => $"{{\"@t\":\"2026-01-01T00:00:{second:00}.000Z\",\"@mt\":\"{message}\",\"@l\":\"{level}\",\"SourceContext\":\"Robot\",\"Step\":{second}}}";
 
     void Start()
-        => _app = TestApp.Start($"Logs:LogPath={Logs}", $"Logs:LogFileName={Db}", "Logs:StartupDelay=0", "Logs:ScanInterval=200", "Logs:AutoImportLog_Active=true");
+        => _app = TestApp.Start(s => s.AddFakeLogging(), $"Logs:LogPath={Logs}", $"Logs:LogFileName={Db}", "Logs:StartupDelay=0", "Logs:ScanInterval=200", "Logs:AutoImportLog_Active=true");
 
     long Count()
     {
@@ -72,5 +74,19 @@ public sealed class LogImportServiceTests : IDisposable
 
         using var db = new SQLiteConnection($"Data Source={Db}");
         Assert.Equal(["before", "one", "two"], db.Query<string>("SELECT Message FROM Logs ORDER BY Timestamp"));
+        await TestApp.Until(() => _app!.Services.GetFakeLogCollector().GetSnapshot().Any(l => l.Message.StartsWith("a.json: ")));
+    }
+
+    [Fact]
+    public async Task A_line_met_while_another_thread_holds_the_lock_is_imported_later()
+    {
+        Start();
+        var import = _app!.Get<LogImportService>();
+        // the third line is long enough to be read after the lock is let go
+        File.WriteAllLines(Path.Combine(Logs, "a.json"), [Line(41, "one"), Line(42, "two"), Line(43, "three")[..^1] + $",\"Big\":\"{new string('x', 1000000)}\"}}", Line(44, "four")]);
+        SpinWait.SpinUntil(() => import.ImportLog_Message == "a.json 1", 20000);
+        lock (import.Sync)
+            SpinWait.SpinUntil(() => import.ImportLog_Message == "a.json 3", 500);
+        await TestApp.Until(() => Count() == 4);
     }
 }

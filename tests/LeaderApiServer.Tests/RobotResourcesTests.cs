@@ -82,6 +82,8 @@ public class RobotResourcesTests : IClassFixture<ResourcesFixture>
         Assert.Equal([1041, 1033], _fixture.Resources.Languages.Settings);
         using var app = TestApp.Start();
         Assert.Equal([1, 31748], app.Get<RobotResources>().Languages.Actives.Select(c => c.LCID));
+        app.Get<RobotResources>().Languages.Settings = [1033];
+        Assert.Equal([1033], app.Get<RobotResources>().Languages.Settings);
     }
 
     [Fact]
@@ -116,6 +118,11 @@ public class RobotResourcesTests : IClassFixture<ResourcesFixture>
         Assert.Equal("Open (built-in)", view["Open"]);
         Assert.Equal("Nothing", view["Nothing"]);
         Assert.Equal("Default", view["Nothing", "Default"]);
+
+        languages.SetText("/", "Root", 0, "Root text");
+        Assert.Equal("Root text", view["Root"]);
+        view.Path = "/App/Page/Sub";
+        Assert.Equal("Save (machine)", view["Save"]);
     }
 
     [Fact]

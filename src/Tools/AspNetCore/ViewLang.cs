@@ -93,7 +93,7 @@ namespace Microsoft.Extensions.DependencyInjection
                         sb.Insert(0, '/');
                     normalized = sb.ToString();
                 }
-                return _split_path[path] = normalized.Split('/');
+                return _split_path[path] = normalized.TrimEnd('/').Split('/');
             }
         }
 
@@ -131,7 +131,7 @@ namespace Microsoft.Extensions.DependencyInjection
                         if (init)
                             Childs[name] = c = new LangPage(this, name);
                     }
-                    return c?.GetChild(p, index + 1, init);
+                    return c?.GetChild(p, index + 1, init) ?? this;
                 }
                 return this;
             }
@@ -178,9 +178,9 @@ namespace Microsoft.Extensions.DependencyInjection
                 }
                 set
                 {
-                    var strs = new string[Actives.Count];
-                    for (int i = 0; i < Actives.Count; i++)
-                        strs[i] = Actives[i].LCID.ToString();
+                    var strs = new string[value.Length];
+                    for (int i = 0; i < value.Length; i++)
+                        strs[i] = value[i].ToString();
                     config.SetValue(string.Join(',', strs), "Settings");
                     _settings1.Value = null;
                     _settings2.Value = Array.Empty<int>();

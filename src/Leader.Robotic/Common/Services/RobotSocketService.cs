@@ -324,7 +324,7 @@ namespace Leader.Services
                 ProcessRelay(buffer, 0, buffer.Length);
                 var crc = Util.CRC(buffer);
                 _logger.LogDebug($"[Recv] {buffer.ToHexString()} relay : {RelaySessions.Cache.Length}\r\nMI:{sot.MI}, MP:{sot.MP}, DL:{sot.DL}{remark}, CRC:{crc.ToString("x4")}");
-                if (Util.VaildPacket(buffer))
+                if (Util.VaildPacket(buffer) && waitings.Length > 0)
                     recvQueue.Add(buffer);
             }
         }
