@@ -59,28 +59,22 @@ public class RobotSocketServiceTests : IClassFixture<Project1Fixture>
         var reply = new byte[9];
         await relay.GetStream().ReadExactlyAsync(reply);
         Assert.Equal("02000003010203FDF4", Convert.ToHexString(reply));
+
+        // that reply came while nothing waited: it is no reply to a later request
+        await Task.Delay(200);
+        var ex = await Assert.ThrowsAsync<HttpStatusCodeException>(() => robot.SendAsync([0x02, 9, 0, 0, 0, 0], (w, sot) => sot.MI == 0, 500));
+        Assert.Equal(HttpStatusCode.RequestTimeout, ex.StatusCode);
     }
 
     [Fact]
     public async Task A_request_that_the_robot_does_not_answer_times_out()
     {
-        var relayPort = TestApp.FreePort();
-        using var app = TestApp.Start($"Robot:Port={_robot.Port}", $"Robot:RelayPort={relayPort}");
+        using var app = TestApp.Start($"Robot:Port={_robot.Port}");
         var robot = app.Get<RobotSocketService>();
         await TestApp.Until(() => robot.IsConnected);
 
         byte[] unknown = [0x02, 9, 0, 0, 0, 0];
         var ex = await Assert.ThrowsAsync<HttpStatusCodeException>(() => robot.SendAsync(unknown, (w, sot) => sot.MI == 9, 500));
-        Assert.Equal(HttpStatusCode.RequestTimeout, ex.StatusCode);
-
-        // a reply that came while nothing waited is no reply to a later request
-        using var relay = new TcpClient();
-        await relay.ConnectAsync(IPAddress.Loopback, relayPort);
-        await TestApp.Until(() => robot.RelaySessions.Length == 1);
-        await relay.GetStream().WriteAsync(VersionRequest);
-        await relay.GetStream().ReadExactlyAsync(new byte[9]);
-        await Task.Delay(200);
-        ex = await Assert.ThrowsAsync<HttpStatusCodeException>(() => robot.SendAsync(unknown, (w, sot) => sot.MI == 0, 500));
         Assert.Equal(HttpStatusCode.RequestTimeout, ex.StatusCode);
     }
 
