@@ -32,36 +32,36 @@ namespace Leader.Services
         [DefaultValue("Log.db")]
         public string LogFileName
         {
-            get => AppSettingBinder.GetValue<string>(_config, nameof(LogFileName), 0, 0, null);
-            set => AppSettingBinder.SetValue<string>(_config, value, nameof(LogFileName), 0, 0, null);
+            get => _config.GetValue<string>();
+            set => _config.SetValue(value);
         }
         [AppSetting(SectionName = ConfigSection)]
         [DefaultValue("logs")]
         public string LogPath
         {
-            get => AppSettingBinder.GetValue<string>(_config, nameof(LogPath), 0, 0, null);
-            set => AppSettingBinder.SetValue<string>(_config, value, nameof(LogPath), 0, 0, null);
+            get => _config.GetValue<string>();
+            set => _config.SetValue(value);
         }
         [AppSetting(SectionName = ConfigSection)]
         [DefaultValue(10000)]
         public int StartupDelay
         {
-            get => AppSettingBinder.GetValue<int>(_config, nameof(StartupDelay), 0, 0, null);
-            set => AppSettingBinder.SetValue<int>(_config, value, nameof(StartupDelay), 0, 0, null);
+            get => _config.GetValue<int>();
+            set => _config.SetValue(value);
         }
         [AppSetting(SectionName = ConfigSection)]
         [DefaultValue(10000)]
         public int ScanInterval
         {
-            get => AppSettingBinder.GetValue<int>(_config, nameof(ScanInterval), 0, 0, null);
-            set => AppSettingBinder.SetValue<int>(_config, value, nameof(ScanInterval), 0, 0, null);
+            get => _config.GetValue<int>();
+            set => _config.SetValue(value);
         }
         [AppSetting(SectionName = ConfigSection)]
         [DefaultValue(false)]
         public bool AutoImportLog_Active
         {
-            get => AppSettingBinder.GetValue<bool>(_config, nameof(AutoImportLog_Active), 0, 0, null);
-            set => AppSettingBinder.SetValue<bool>(_config, value, nameof(AutoImportLog_Active), 0, 0, null);
+            get => _config.GetValue<bool>();
+            set => _config.SetValue(value);
         }
         public string ImportLog_Message;
 

@@ -54,24 +54,6 @@ namespace Leader.Services
         public IEnumerable<IConfigurationSection> GetChildren() => _config.GetChildren();
         public IChangeToken GetReloadToken() => _config.GetReloadToken();
     }
-
-    /// <summary> 設定値の変換 </summary>
-    public static class AppSettingBinder
-    {
-        /// <summary> 設定値を読む (index, subIndex, defaultValue は呼び出し側の形: 0, 0, null。既定値は IConfiguration&lt;T&gt; が与える) </summary>
-        public static T GetValue<T>(IConfiguration config, string name, int index, int subIndex, object defaultValue)
-        {
-            var text = config[name];
-            if (text == null)
-                return default;
-            return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text);
-        }
-        /// <summary> 設定値を書く (実行中の設定を変更する) </summary>
-        public static void SetValue<T>(IConfiguration config, T value, string name, int index, int subIndex, object defaultValue)
-        {
-            config[name] = value == null ? null : TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(value);
-        }
-    }
 }
 
 /// <summary>
@@ -81,8 +63,17 @@ namespace Leader.Services
 /// </summary>
 public static class AppSettingExtensions
 {
+    /// <summary> 設定値を読む (既定値は IConfiguration&lt;T&gt; が与える) </summary>
     public static T GetValue<T>(this IConfiguration config, [CallerMemberName] string name = null)
-        => Leader.Services.AppSettingBinder.GetValue<T>(config, name, 0, 0, null);
+    {
+        var text = config[name];
+        if (text == null)
+            return default;
+        return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text);
+    }
+    /// <summary> 設定値を書く (実行中の設定を変更する) </summary>
     public static void SetValue<T>(this IConfiguration config, T value, [CallerMemberName] string name = null)
-        => Leader.Services.AppSettingBinder.SetValue<T>(config, value, name, 0, 0, null);
+    {
+        config[name] = value == null ? null : TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(value);
+    }
 }

@@ -41,7 +41,7 @@ namespace Leader.Services
 		/// </summary>
 		[AppSetting(SectionName = "Robot", Key = "SubModel")]
 		[DefaultValue(0)]
-		public int RobotSubModel => AppSettingBinder.GetValue<int>(_config, "RobotSubModel", 0, 0, null);
+		public int RobotSubModel => _config.GetValue<int>();
 
 		/// <summary>データベースを開く</summary>
 		/// <returns></returns>
