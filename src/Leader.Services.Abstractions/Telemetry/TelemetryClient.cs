@@ -81,30 +81,30 @@ public abstract class TelemetryClient : ITelemetryClient
 					if (u.Scheme.IsEquals("http", true)) u.Scheme = "ws";
 					else if (u.Scheme.IsEquals("https", true)) u.Scheme = "wss";
 
-					using (var ws1 = new ClientWebSocket())
+					using (var socket = new ClientWebSocket())
 					{
 
 						async Task CheckClose()
 						{
 							try
 							{
-								while (ws1.State == WebSocketState.Open)
+								while (socket.State == WebSocketState.Open)
 								{
-									var url2 = ws_url();
+									var currentUrl = ws_url();
 									if (!Enabled)
 									{
 										_logger.LogInformation("Telemetry disabled !");
-										await ws1.CloseAsync(WebSocketCloseStatus.NormalClosure, "disabled", CancellationToken.None);
+										await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "disabled", CancellationToken.None);
 										break;
 									}
-									if (url.IsEquals(url2, true))
+									if (url.IsEquals(currentUrl, true))
 									{
 										await Task.Delay(1000);
 									}
 									else
 									{
 										_logger.LogInformation("Telemetry url changed !");
-										await ws1.CloseAsync(WebSocketCloseStatus.NormalClosure, "url change", CancellationToken.None);
+										await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "url change", CancellationToken.None);
 										break;
 									}
 								}
@@ -113,10 +113,10 @@ public abstract class TelemetryClient : ITelemetryClient
 							catch { }
 						}
 
-						new Telemetry.Commands.MachineKey() { Key = MachineKey, Serial = MachineSeriall, App = AppDomain.CurrentDomain.FriendlyName }.SetAuthorizationHeader(ws1);
+						new Telemetry.Commands.MachineKey() { Key = MachineKey, Serial = MachineSeriall, App = AppDomain.CurrentDomain.FriendlyName }.SetAuthorizationHeader(socket);
 						var t = Message = $"Connecting to {u}...";
 						_logger.LogDebug(t);
-						await ws1.ConnectAsync(u.Uri, CancellationToken.None);
+						await socket.ConnectAsync(u.Uri, CancellationToken.None);
 						_logger.LogInformation("Telemetry connected.");
 						Task.Run(CheckClose);
 
@@ -124,7 +124,7 @@ public abstract class TelemetryClient : ITelemetryClient
 
 						try
 						{
-							using (var ws = new Connection(this, ws1))
+							using (var ws = new Connection(this, socket))
 							{
 								connection.Exchange(ws);
 								try

@@ -77,11 +77,11 @@ public abstract class TelemetryWebSocket : IDisposable
 					{
 						var i = typeof(IEnumerable<>);
 
-						foreach (var t2 in type.GetInterfaces())
+						foreach (var interfaceType in type.GetInterfaces())
 						{
-							if (t2.IsGenericType && t2.GenericTypeArguments.Length == 1 && i.MakeGenericType(t2.GenericTypeArguments[0]) == t2)
+							if (interfaceType.IsGenericType && interfaceType.GenericTypeArguments.Length == 1 && i.MakeGenericType(interfaceType.GenericTypeArguments[0]) == interfaceType)
 							{
-								eName = t2.GenericTypeArguments[0].MakeArrayType().FullName;
+								eName = interfaceType.GenericTypeArguments[0].MakeArrayType().FullName;
 								break;
 							}
 						}
@@ -162,9 +162,9 @@ public abstract class TelemetryWebSocket : IDisposable
 
 			Message? msg = null;
 
-			var buffer1 = new byte[BufferSize];
+			var receiveBuffer = new byte[BufferSize];
 
-			MemoryStream? buffer2 = null;
+			MemoryStream? messageStream = null;
 
 			Task.Run(async () =>
 			{
@@ -181,7 +181,7 @@ public abstract class TelemetryWebSocket : IDisposable
 
 			while (ws.State == WebSocketState.Open)
 			{
-				var recvobj = await ws.ReceiveAsync(new ArraySegment<byte>(buffer1), CancellationToken.None);
+				var recvobj = await ws.ReceiveAsync(new ArraySegment<byte>(receiveBuffer), CancellationToken.None);
 
 				if (recvobj.Count == 0)
 					break;
@@ -194,24 +194,24 @@ public abstract class TelemetryWebSocket : IDisposable
 					msg = new Message() { ReceiveTime = DateTime.Now };
 				}
 
-				if (buffer2 == null)
+				if (messageStream == null)
 				{
-					buffer2 = new MemoryStream();
+					messageStream = new MemoryStream();
 				}
 
-				buffer2.Write(buffer1, 0, recvobj.Count);
+				messageStream.Write(receiveBuffer, 0, recvobj.Count);
 
 				if (recvobj.EndOfMessage)
 				{
-					buffer2.Position = 0;
+					messageStream.Position = 0;
 
-					using (buffer2)
-					using (var sr = new StreamReader(buffer2))
+					using (messageStream)
+					using (var sr = new StreamReader(messageStream))
 					{
 						msg.text = sr.ReadToEnd();
 					}
 
-					buffer2 = null;
+					messageStream = null;
 
 					if (ShowSendRecv)
 						Console.WriteLine("Recv : " + msg.text);
@@ -288,13 +288,13 @@ public abstract class TelemetryWebSocket : IDisposable
 
 	SyncList<Message> _recvQueue = new SyncList<Message>(true);
 
-	Type? ResolveType(string type1)
+	Type? ResolveType(string typeName)
 	{
 		foreach (var part in service.GetService<ApplicationPartManager>().ApplicationParts)
 		{
 			if (part is AssemblyPart assemblyPart)
 			{
-				var t = assemblyPart.Assembly.GetType(type1);
+				var t = assemblyPart.Assembly.GetType(typeName);
 				if (t != null)
 				{
 					return t;
@@ -309,11 +309,11 @@ public abstract class TelemetryWebSocket : IDisposable
 	{
 		try
 		{
-			using (var r1 = new StringReader(msg.text))
+			using (var reader = new StringReader(msg.text))
 			{
-				var type1 = r1.ReadLine().Trim(false) ?? "";
+				var typeName = reader.ReadLine().Trim(false) ?? "";
 
-				if (type1.StartsWith('{'))
+				if (typeName.StartsWith('{'))
 				{
 					// jsonrpc'
 					try
@@ -324,11 +324,11 @@ public abstract class TelemetryWebSocket : IDisposable
 
 						if (t != null)
 						{
-							if (jsonrpc?.Params is JObject params2)
+							if (jsonrpc?.Params is JObject jsonParams)
 							{
 								lock (jsonSerializer)
 								{
-									jsonrpc.Params = params2.ToObject(t, jsonSerializer);
+									jsonrpc.Params = jsonParams.ToObject(t, jsonSerializer);
 								}
 
 								await ReceiveMessage(msg, jsonrpc);
@@ -339,26 +339,26 @@ public abstract class TelemetryWebSocket : IDisposable
 					catch {}
 				}
 
-				var isMessageId = type1.StartsWith(MSGID);
+				var isMessageId = typeName.StartsWith(MSGID);
 
 				if (isMessageId)
 				{
-					type1 = type1.Substring(MSGID.Length, type1.Length - MSGID.Length - 1);
+					typeName = typeName.Substring(MSGID.Length, typeName.Length - MSGID.Length - 1);
 				}
 
-				var type2 = Type.GetType(type1) ?? ResolveType(type1);
+				var messageType = Type.GetType(typeName) ?? ResolveType(typeName);
 
-				if (type2 != null)
+				if (messageType != null)
 				{
 					if (isMessageId)
 					{
-						type2 = typeof(MessageId<>).MakeGenericType(type2);
+						messageType = typeof(MessageId<>).MakeGenericType(messageType);
 					}
 
 					lock (jsonSerializer)
-					using (var txt = new JsonTextReader(r1))
+					using (var txt = new JsonTextReader(reader))
 					{
-						msg.value = jsonSerializer.Deserialize(txt, type2);
+						msg.value = jsonSerializer.Deserialize(txt, messageType);
 					}
 
 					if (msg.value is IMessageId mId)

@@ -150,8 +150,8 @@ namespace Microsoft.Extensions.DependencyInjection
 
         public abstract class Languages
         {
-            LangPage root1 = new LangPage();
-            LangPage root2 = new LangPage(); //database
+            LangPage builtInRoot = new LangPage();
+            LangPage machineRoot = new LangPage(); //database
 
 
             IConfiguration config;
@@ -162,7 +162,7 @@ namespace Microsoft.Extensions.DependencyInjection
                 get
                 {
                     var str = config.GetValue<string>("Settings") ?? "";
-                    if (_settings1.Exchange(str) != str)
+                    if (_settingsText.Exchange(str) != str)
                     {
                         var strs = str.Split(',');
                         var ns = new List<int>();
@@ -172,9 +172,9 @@ namespace Microsoft.Extensions.DependencyInjection
                             if (strs[i].ToInt32(ref n))
                                 ns.AddOnce(n);
                         }
-                        _settings2.Value = ns.ToArray();
+                        _settingsLcids.Value = ns.ToArray();
                     }
-                    return _settings2.Value;
+                    return _settingsLcids.Value;
                 }
                 set
                 {
@@ -182,15 +182,15 @@ namespace Microsoft.Extensions.DependencyInjection
                     for (int i = 0; i < value.Length; i++)
                         strs[i] = value[i].ToString();
                     config.SetValue(string.Join(',', strs), "Settings");
-                    _settings1.Value = null;
-                    _settings2.Value = Array.Empty<int>();
+                    _settingsText.Value = null;
+                    _settingsLcids.Value = Array.Empty<int>();
                 }
             }
             
             public List<CultureInfo> Actives { get; } = new List<CultureInfo>();
 
-            Interlocked<string> _settings1 = new Interlocked<string>();
-            Interlocked<int[]> _settings2 = new Interlocked<int[]>() { Value = Array.Empty<int>() };
+            Interlocked<string> _settingsText = new Interlocked<string>();
+            Interlocked<int[]> _settingsLcids = new Interlocked<int[]>() { Value = Array.Empty<int>() };
 
             
 
@@ -212,7 +212,7 @@ namespace Microsoft.Extensions.DependencyInjection
                     Actives.Add(CultureInfo.GetCultureInfo(31748));
                 }
 
-                Load(resdb, root1);
+                Load(resdb, builtInRoot);
                 Reload();
             }
 
@@ -227,7 +227,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
             protected void Load(IDbConnection db)
             {
-                Load(db, root2);
+                Load(db, machineRoot);
             }
 
             void Load(IDbConnection db, LangPage page)
@@ -241,7 +241,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
             public void SetText(string path, string name, int lcid, string text)
             {
-                SetText(root2, path, name, lcid, text);
+                SetText(machineRoot, path, name, lcid, text);
             }
 
             void SetText(LangPage root, string path, string name, int lcid, string text)
@@ -277,15 +277,15 @@ namespace Microsoft.Extensions.DependencyInjection
 
             public bool GetText(string path, string name, int? lcid, out string text)
             {
-                return GetText(root2,  path, null, name, lcid, null, out text);
+                return GetText(machineRoot,  path, null, name, lcid, null, out text);
             }
 
             public virtual string GetText(IViewLang viewLang, string name, int? lcid, string defaultText)
             {
                 name = name.Trim(false);
-                if (GetText(root2, viewLang, name, lcid, defaultText, out var text) && !string.IsNullOrEmpty(text))
+                if (GetText(machineRoot, viewLang, name, lcid, defaultText, out var text) && !string.IsNullOrEmpty(text))
                     return text;
-                if (GetText(root1, viewLang, name, lcid, defaultText, out text))
+                if (GetText(builtInRoot, viewLang, name, lcid, defaultText, out text))
                     return text;
                 return defaultText ?? name;
             }
@@ -458,9 +458,9 @@ namespace Microsoft.Extensions.DependencyInjection
                 var options = service.GetService<IOptions<RequestLocalizationOptions>>();
                 foreach (var op in options.Value.RequestCultureProviders)
                 {
-                    if (op is CookieRequestCultureProvider p1)
+                    if (op is CookieRequestCultureProvider cookieProvider)
                     {
-                        p = p1;
+                        p = cookieProvider;
                         return true;
                     }
                 }

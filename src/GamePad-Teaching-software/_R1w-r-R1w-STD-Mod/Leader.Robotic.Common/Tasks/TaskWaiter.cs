@@ -3,39 +3,39 @@ namespace System.Threading.Tasks;
 /// <summary> タスク管理人 </summary>
 public class TaskWaiter : IDisposable
 {
-    Dictionary<Type, ITaskCompletionSource> items1 = [];
-    Dictionary<int, ITaskCompletionSource> items2 = [];
+    Dictionary<Type, ITaskCompletionSource> itemsByType = [];
+    Dictionary<int, ITaskCompletionSource> itemsById = [];
 
     /// <summary> 存在チェック </summary>
     public bool Contains<T>()
     {
-        lock (items1)
-            return items1.ContainsKey( typeof( T ) );
+        lock (itemsByType)
+            return itemsByType.ContainsKey( typeof( T ) );
     }
 
     /// <summary> 結果を待つ </summary>
     public async Task<T?> WaitResult<T>( int timeout = -1, bool exception = true )
     {
         _TaskCompletionSource<T> item;
-        lock (items1)
+        lock (itemsByType)
         {
-            if (items1.ContainsKey( typeof(T) ))
+            if (itemsByType.ContainsKey( typeof(T) ))
                 return default;
-            items1[typeof(T)] = item = new _TaskCompletionSource<T>();
+            itemsByType[typeof(T)] = item = new _TaskCompletionSource<T>();
         }
         try { return await item.WaitResult( timeout, exception ); }
         finally
         {
-            lock (items1)
-                items1.Remove( typeof(T) );
+            lock (itemsByType)
+                itemsByType.Remove( typeof(T) );
         }
     }
     /// <summary> アイテムを取り出し＆削除 </summary>
     ITaskCompletionSource? GetItem( Type t )
     {
         ITaskCompletionSource? item;
-        lock (items1)
-            items1.Remove( t, out item );
+        lock (itemsByType)
+            itemsByType.Remove( t, out item );
         return item;
     }
     /// <summary> 結果を設定 </summary>
@@ -59,32 +59,32 @@ public class TaskWaiter : IDisposable
     {
         if (id == null)
             return false;
-        lock (items2)
-            return items2.ContainsKey( id.Value );
+        lock (itemsById)
+            return itemsById.ContainsKey( id.Value );
     }
     /// <summary> 結果を待つ </summary>
     public async Task<T?> WaitResult<T>( int id, int timeout = -1, bool exception = true )
     {
         _TaskCompletionSource<T> item;
-        lock (items2)
+        lock (itemsById)
         {
-            if (items2.TryGetValue( id, out var t ))
+            if (itemsById.ContainsKey( id ))
                 return default;
-            items2[id] = item = new _TaskCompletionSource<T>( id );
+            itemsById[id] = item = new _TaskCompletionSource<T>( id );
         }
         try { return await item.WaitResult( timeout, exception ); }
         finally
         {
-            lock (items2)
-                items2.Remove( id );
+            lock (itemsById)
+                itemsById.Remove( id );
         }
     }
     /// <summary> アイテムを取り出し＆削除 </summary>
     ITaskCompletionSource? GetItem( int id )
     {
         ITaskCompletionSource? item;
-        lock (items2)
-            items2.Remove( id, out item );
+        lock (itemsById)
+            itemsById.Remove( id, out item );
         return item;
     }
     /// <summary> 結果を設定 </summary>
@@ -112,23 +112,23 @@ public class TaskWaiter : IDisposable
     /// <summary> 終了時に </summary>
     void IDisposable.Dispose()
     {
-        lock (items1)
+        lock (itemsByType)
         {
-            foreach (var v in items1)
+            foreach (var v in itemsByType)
             {
                 try { v.Value.SetCanceled(); }
                 catch { }
             }
-            items1.Clear();
+            itemsByType.Clear();
         }
-        lock (items2)
+        lock (itemsById)
         {
-            foreach (var v in items2)
+            foreach (var v in itemsById)
             {
                 try { v.Value.SetCanceled(); }
                 catch { }
             }
-            items2.Clear();
+            itemsById.Clear();
         }
     }
     #region item
