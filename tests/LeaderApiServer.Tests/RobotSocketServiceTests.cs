@@ -108,9 +108,9 @@ public class RobotSocketServiceTests : IClassFixture<Project1Fixture>
             Assert.Equal(0x29B1, Util.CRC(check, 9));
         Assert.Equal(0xCC9C, Util.CRC(VersionRequest));
 
-        Assert.True(Util.VaildPacket(VersionRequest));
-        Assert.True(Util.VaildPacket([0x02, 0, 0, 3, 1, 2, 3, 0xFD, 0xF4]));
-        Assert.False(Util.VaildPacket([0x02, 0, 0, 3, 1, 2, 0xFD, 0xF4]));
-        Assert.False(Util.VaildPacket([0x03, 0, 0, 0, 0x9C, 0xCC]));
+        Assert.True(Util.ValidPacket(VersionRequest));
+        Assert.True(Util.ValidPacket([0x02, 0, 0, 3, 1, 2, 3, 0xFD, 0xF4]));
+        Assert.False(Util.ValidPacket([0x02, 0, 0, 3, 1, 2, 0xFD, 0xF4]));
+        Assert.False(Util.ValidPacket([0x03, 0, 0, 0, 0x9C, 0xCC]));
     }
 }

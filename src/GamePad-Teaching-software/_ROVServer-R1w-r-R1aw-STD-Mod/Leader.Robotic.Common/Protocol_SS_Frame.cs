@@ -48,7 +48,7 @@ public static unsafe class Util
             return CRC( ptr + 1, frame.Length - EOT_SIZE - 1 );
     }
     /// <summary> STX で始まり、長さが SOT + DL + EOT </summary>
-    public static bool VaildPacket( byte[] frame )
+    public static bool ValidPacket( byte[] frame )
     {
         if (frame == null || frame.Length < SOT_SIZE || frame[0] != STX)
             return false;

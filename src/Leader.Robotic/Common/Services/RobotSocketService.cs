@@ -300,7 +300,6 @@ namespace Leader.Services
                         break;
                 }
 
-                string remark = null;
                 SOT sot;
                 unsafe
                 {
@@ -323,8 +322,8 @@ namespace Leader.Services
                 }
                 ProcessRelay(buffer, 0, buffer.Length);
                 var crc = Util.CRC(buffer);
-                _logger.LogDebug($"[Recv] {buffer.ToHexString()} relay : {RelaySessions.Cache.Length}\r\nMI:{sot.MI}, MP:{sot.MP}, DL:{sot.DL}{remark}, CRC:{crc.ToString("x4")}");
-                if (Util.VaildPacket(buffer) && waitings.Length > 0)
+                _logger.LogDebug($"[Recv] {buffer.ToHexString()} relay : {RelaySessions.Cache.Length}\r\nMI:{sot.MI}, MP:{sot.MP}, DL:{sot.DL}, CRC:{crc.ToString("x4")}");
+                if (Util.ValidPacket(buffer) && waitings.Length > 0)
                     recvQueue.Add(buffer);
             }
         }
@@ -350,7 +349,6 @@ namespace Leader.Services
                 }
                 else
                     await Task.Delay(1);
-                data = null;
             }
         }
 
@@ -425,7 +423,6 @@ namespace Leader.Services
                     {
                         fixed (byte* start = result)
                         {
-                            var sot = (SOT*)start;
                             var eot = (EOT*)(start + result.Length - sizeof(EOT));
                             if (eot->CRC != crc && throw_exception)
                                 throw new HttpStatusCodeException(HttpStatusCode.InternalServerError, "CRC Error");
@@ -439,14 +436,13 @@ namespace Leader.Services
             public async Task<byte[]> WaitResultAsync(double time = 10000, bool verifyCRC = false, bool throw_exception = true)
             {
                 var result = await ((TaskCompletionSource<byte[]>)this).WaitResult((int)time, false);
-                return ProcessResult(result, out var crc, time, verifyCRC, throw_exception);
+                return ProcessResult(result, out _, time, verifyCRC, throw_exception);
             }
             public byte[] WaitResult(double time = 10000, bool verifyCRC = false, bool throw_exception = true)
-                => WaitResult(out var crc, time, verifyCRC, throw_exception);
+                => WaitResult(out _, time, verifyCRC, throw_exception);
             public byte[] WaitResult(out ushort crc, double time = 10000, bool verifyCRC = false, bool throw_exception = true)
             {
                 crc = 0;
-                var start = DateTime.Now;
                 Task.Wait((int)time);
                 if (Task.IsCompleted)
                     return ProcessResult(Task.Result, out crc, time, verifyCRC, throw_exception);
