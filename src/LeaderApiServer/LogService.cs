@@ -122,7 +122,7 @@ namespace Leader.Services
                             LogsImportRow fr = null;
                             for (int i = 0; i < 2; i++)
                             {
-                                var lir = new LogsImportRow() { FileName = fi.Name };
+                                var lir = new LogsImportRow() { FileName = Path.GetRelativePath(di.FullName, fi.FullName) };
                                 if (!Monitor.TryEnter(Sync)) return;
                                 try
                                 {
@@ -175,7 +175,7 @@ namespace Leader.Services
                                     }
                                     try
                                     {
-                                        if (_sqlite.ExecuteScalar<int>($"SELECT COUNT(*) FROM {TableName<LogsRow>.Value} WHERE Timestamp = @Timestamp", dr) == 1)
+                                        if (_sqlite.ExecuteScalar<int>($"SELECT COUNT(*) FROM {TableName<LogsRow>.Value} WHERE Timestamp = @Timestamp AND Level IS @Level AND Message IS @Message AND SourceContext IS @SourceContext AND Data IS @Data", dr) == 1)
                                         {
                                             Thread.Sleep(1);
                                             continue;

@@ -42,10 +42,13 @@ public sealed class LogImportServiceTests : IDisposable
     [Fact]
     public async Task Imports_each_line_of_each_file_once_and_lines_appended_later()
     {
-        File.WriteAllLines(Path.Combine(Logs, "a.json"), [Line(1, "start"), Line(2, "moved {Step}"), Line(3, "stop", "Warning")]);
+        File.WriteAllLines(Path.Combine(Logs, "a.json"), [Line(1, "start"), Line(2, "moved {Step}"), Line(3, "stop", "Warning"), Line(3, "stopped")]);
         File.WriteAllLines(Path.Combine(Logs, "b.json"), [Line(11, "one"), Line(12, "two")]);
+        // a file of the same name in a sub-folder is a file of its own
+        Directory.CreateDirectory(Path.Combine(Logs, "sub"));
+        File.WriteAllLines(Path.Combine(Logs, "sub", "a.json"), [Line(13, "sub")]);
         Start();
-        await TestApp.Until(() => Count() == 5);
+        await TestApp.Until(() => Count() == 7);
 
         using (var db = new SQLiteConnection($"Data Source={Db}"))
         {
@@ -53,13 +56,13 @@ public sealed class LogImportServiceTests : IDisposable
             Assert.Equal(new DateTimeOffset(2026, 1, 1, 0, 0, 2, TimeSpan.Zero).ToUnixTimeMilliseconds(), (long)row.Timestamp);
             Assert.Equal(("a.json", "Information", "Robot"), ((string)row.LogFile, (string)row.Level, (string)row.SourceContext));
             Assert.Equal(2, (int)JObject.Parse((string)row.Data)["Step"]!);
-            Assert.Equal(2, db.ExecuteScalar<long>("SELECT COUNT(*) FROM LogsImport"));
+            Assert.Equal(3, db.ExecuteScalar<long>("SELECT COUNT(*) FROM LogsImport"));
         }
 
         File.AppendAllLines(Path.Combine(Logs, "a.json"), [Line(4, "again")]);
-        await TestApp.Until(() => Count() == 6);
+        await TestApp.Until(() => Count() == 8);
         await Task.Delay(1000);
-        Assert.Equal(6, Count());
+        Assert.Equal(8, Count());
         using var db2 = new SQLiteConnection($"Data Source={Db}");
         Assert.Equal(new FileInfo(Path.Combine(Logs, "a.json")).Length, db2.ExecuteScalar<long>("SELECT Length FROM LogsImport WHERE FileName = 'a.json'"));
     }

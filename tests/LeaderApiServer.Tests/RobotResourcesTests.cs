@@ -2,7 +2,9 @@ using System.Data.SQLite;
 using System.Globalization;
 using Dapper;
 using Leader.Services;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Localization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
@@ -126,15 +128,33 @@ public class RobotResourcesTests : IClassFixture<ResourcesFixture>
     }
 
     [Fact]
+    public void Texts_set_while_others_are_read_are_all_kept()
+    {
+        var languages = _fixture.Resources.Languages;
+        Parallel.For(0, 20000, i =>
+        {
+            languages.SetText("/Race/" + i % 20, "N" + i, 0, "T" + i);
+            languages.GetText("/Race/" + i % 20, "N" + i / 2, null, out _);
+        });
+        for (var i = 0; i < 20000; i++)
+            Assert.True(languages.GetText("/Race/" + i % 20, "N" + i, 0, out var text) && text == "T" + i);
+    }
+
+    [Fact]
     public async Task A_view_takes_its_path_InitLang_and_culture_from_the_page_and_sets_the_culture_cookie()
     {
         var culture = CultureInfo.CurrentUICulture;
         CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("zh");
         try
         {
+            var asked = 0;
             using var app = TestApp.Start(s => s.AddSingleton<IJSRuntime, TestJS>()
                 .AddSingleton<NavigationManager>(new TestNavigation("http://localhost/", "http://localhost/App/Page?InitLang"))
-                .ViewLangBasePath("/"));
+                .ViewLangBasePath("/")
+                .Configure<RequestLocalizationOptions>(o => o.RequestCultureProviders.Insert(0, new CustomRequestCultureProvider(c => { asked++; return Task.FromResult<ProviderCultureResult?>(null); }))));
+            // the request's culture comes from the providers that the services configure
+            await app.CreateClient().GetAsync("/");
+            Assert.Equal(1, asked);
             var view = app.Get<IViewLang>();
             Assert.Equal("/App/Page", view.Path);
             Assert.Equal(true, view.GetType().GetField("InitLang")!.GetValue(view));

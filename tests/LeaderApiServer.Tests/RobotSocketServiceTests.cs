@@ -79,15 +79,19 @@ public class RobotSocketServiceTests : IClassFixture<Project1Fixture>
     }
 
     [Fact]
-    public async Task A_reply_with_a_wrong_CRC_is_a_CRC_error_when_verified()
+    public async Task A_reply_whose_header_comes_in_pieces_is_read_whole_and_one_with_a_wrong_CRC_is_a_CRC_error_when_verified()
     {
-        // a robot whose replies carry a wrong CRC
+        // a robot whose first reply's header comes in two segments and whose second reply carries a wrong CRC
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var serve = Task.Run(async () =>
         {
             using var client = await listener.AcceptTcpClientAsync();
             var request = new byte[6];
+            await client.GetStream().ReadExactlyAsync(request);
+            await client.GetStream().WriteAsync(new byte[] { 0x02, 0 });
+            await Task.Delay(200);
+            await client.GetStream().WriteAsync(new byte[] { 0, 3, 1, 2, 3, 0xFD, 0xF4 });
             await client.GetStream().ReadExactlyAsync(request);
             await client.GetStream().WriteAsync(new byte[] { 0x02, 0, 0, 3, 1, 2, 3, 0, 0 });
             await Task.Delay(5000);
@@ -96,6 +100,8 @@ public class RobotSocketServiceTests : IClassFixture<Project1Fixture>
         var robot = app.Get<RobotSocketService>();
         await TestApp.Until(() => robot.IsConnected);
 
+        var v = await robot.ApiVersionAsync();
+        Assert.Equal((1, 2, 3), (v.major, v.minor, v.revision));
         var ex = await Assert.ThrowsAsync<HttpStatusCodeException>(() => robot.SendAsync(VersionRequest, (w, sot) => sot.MI == 0, 5000, verifyCRC: true));
         Assert.Equal(HttpStatusCode.InternalServerError, ex.StatusCode);
         listener.Stop();

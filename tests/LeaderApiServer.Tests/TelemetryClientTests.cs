@@ -4,6 +4,8 @@ using System.Threading.Channels;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Testing;
 using Newtonsoft.Json;
 
 namespace LeaderApiServer.Tests;
@@ -100,14 +102,15 @@ public class TelemetryClientTests
     }
 
     [Fact]
-    public async Task Echoes_each_keep_alive_of_messages_sent_together_once_and_passes_over_an_unknown_type()
+    public async Task Echoes_each_keep_alive_of_messages_sent_together_once_passes_over_an_unknown_type_and_logs_one_it_cannot_read()
     {
         await using var server = await TelemetryEndpoint.StartAsync();
-        using var app = TestApp.Start("Telemetry:Enabled=true", $"Telemetry:ApiUrl={server.Url}", "Telemetry:MachineKey=K1");
+        using var app = TestApp.Start(s => s.AddFakeLogging(), "Telemetry:Enabled=true", $"Telemetry:ApiUrl={server.Url}", "Telemetry:MachineKey=K1");
         var (_, ws) = await TelemetryEndpoint.Next(server.Connections);
 
         var ids = new[] { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
         await TelemetryEndpoint.Send(ws, "No.Such.Type", new { Id = 1 });
+        await TelemetryEndpoint.Send(ws, JsonConvert.SerializeObject(new { jsonrpc = "2.0", method = KeepAlive, @params = new { Id = "no guid" } }));
         await TelemetryEndpoint.Send(ws, JsonConvert.SerializeObject(new { jsonrpc = "2.0", method = KeepAlive, @params = new { Id = ids[0] } }));
         await TelemetryEndpoint.Send(ws, $"Message<{KeepAlive}>", new { Id = 5, Data = new { Id = ids[1] } });
         await TelemetryEndpoint.Send(ws, KeepAlive, new { Id = ids[2] });
@@ -122,6 +125,7 @@ public class TelemetryClientTests
         Assert.Equal(ids.Order(), echoed.Order());
         await Task.Delay(2000);
         Assert.False(server.Received.Reader.TryRead(out _));
+        Assert.Contains(app.Services.GetFakeLogCollector().GetSnapshot(), l => l.Category!.EndsWith("TelemetryWebSocket") && l.Message.Contains("no guid"));
     }
 
     [Fact]

@@ -11,6 +11,7 @@ public abstract class TelemetryWebSocket : IDisposable
 	IServiceProvider service;
 	ILogger _logger;
 	protected readonly WebSocket ws;
+	readonly SemaphoreSlim sendLock = new(1, 1);
 
 	const int BufferSize = 256;
 
@@ -125,7 +126,9 @@ public abstract class TelemetryWebSocket : IDisposable
 
 				var bytes = Encoding.UTF8.GetBytes(text);
 
-				await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, CancellationToken.None);
+				await sendLock.WaitAsync();
+				try { await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, CancellationToken.None); }
+				finally { sendLock.Release(); }
 
 				if (ShowSendRecv)
 					Console.WriteLine("Send : " + text);
@@ -336,7 +339,11 @@ public abstract class TelemetryWebSocket : IDisposable
 							}
 						}
 					}
-					catch {}
+					catch (Exception err)
+					{
+						_logger.LogError(err, err.Message);
+						return;
+					}
 				}
 
 				var isMessageId = typeName.StartsWith(MSGID);

@@ -246,10 +246,13 @@ namespace Microsoft.Extensions.DependencyInjection
 
             void SetText(LangPage root, string path, string name, int lcid, string text)
             {
-                var p = root.GetChild(split_path(path), 1, true);
-                if (!p.TryGetValue(name, out var t))
-                    p[name] = t = new LangDic();
-                t[lcid] = text;
+                lock (root)
+                {
+                    var p = root.GetChild(split_path(path), 1, true);
+                    if (!p.TryGetValue(name, out var t))
+                        p[name] = t = new LangDic();
+                    t[lcid] = text;
+                }
             }
 
             public virtual void WriteText(string path, string name, int lcid, string text)
@@ -264,6 +267,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
             bool GetText(LangPage root, string path, CultureInfo culture, string name, int? lcid, string defaultText, out string text)
             {
+                lock (root)
                 for (var p = root.GetChild(split_path(path), 1, false) ?? root; p != null; p = p.Parent)
                 {
                     if (p.TryGetValue(name, out var t) && t.TryGetText(lcid, culture, out text))
@@ -509,7 +513,8 @@ namespace Microsoft.Extensions.DependencyInjection
             return app.UseRequestLocalization(new RequestLocalizationOptions
             {
                 SupportedCultures = supportedCultures,
-                SupportedUICultures = supportedCultures
+                SupportedUICultures = supportedCultures,
+                RequestCultureProviders = app.ApplicationServices.GetService<IOptions<RequestLocalizationOptions>>().Value.RequestCultureProviders
             });
         }
     }

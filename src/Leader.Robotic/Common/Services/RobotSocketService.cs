@@ -291,12 +291,13 @@ namespace Leader.Services
                 if (!GetClient(out var client))
                     break;
                 var buffer = new byte[Util.SOT_SIZE + Util.EOT_SIZE];
+                int read = 0;
                 while (GetClient(out client))
                 {
-                    int size = client.Client.Receive(buffer, 0, Util.SOT_SIZE, SocketFlags.None);
+                    int size = client.Client.Receive(buffer, read, Util.SOT_SIZE - read, SocketFlags.None);
                     if (size == 0)
                         return;
-                    else if (size >= Util.SOT_SIZE)
+                    else if ((read += size) >= Util.SOT_SIZE)
                         break;
                 }
 
@@ -355,9 +356,9 @@ namespace Leader.Services
         async Task PacketProc()
         {
             await Task.CompletedTask;
-            while (true)
+            while (GetClient(out _))
             {
-                while (waitings.Length > 0)
+                while (waitings.Length > 0 && GetClient(out _))
                 {
                     if (recvQueue.TryDequeue(out var data))
                     {
